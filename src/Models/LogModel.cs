@@ -1,0 +1,10 @@
+namespace LogReader.Models {
+  /// <summary>
+  /// Holds no state.
+  /// </summary>
+  class LogModel {
+
+    public LogModel() {
+    }
+  }
+}

@@ -19,13 +19,12 @@ namespace LogReader
 
         /// <summary>
         /// With the Marquee style the bar animates continuously, so the step value has no visible
-        /// effect on progress.
+        /// effect on progress; PerformStep would throw InvalidOperationException on it.
         /// </summary>
         private void LoadingScreen_Shown(object sender, EventArgs e)
         {
             Random random = new Random();
             this.progress.Step = random.Next(-5, 5);
-            this.progress.PerformStep();
         }
 
         /// <summary>

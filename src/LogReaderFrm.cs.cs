@@ -92,11 +92,9 @@ namespace LogReader
                 Program.GenerateDicoPath();
                 string path = Registry.GetValue(Program.registryPath, "DicoPath", "").ToString();
                 path = Path.GetDirectoryName(path);
-                string keyForCrypt = CryptoClass.DecryptLog(Encoding.UTF8.GetBytes("REPLACE_WITH_32_BYTE_KEY_0000000"), Encoding.UTF8.GetBytes("REPLACE_WITH_IV_"), path + "\\IRREFRAGABLE.ebp");
-                StreamReader srClient = new StreamReader(path + "\\" + Program.logClientPath, System.Text.Encoding.UTF8);
                 // CheckLogs returns 0 when the logs are equal, -1 when they differ, and -2 when a
                 // file is not found. No other value has a label.
-                switch (CheckLogs(srClient.ReadToEnd(), keyForCrypt))
+                switch (CheckLogs(path))
                 {
                     case 0:
                         lblEtatLogs.Text = "Etat des logs : égaux!";
@@ -111,8 +109,6 @@ namespace LogReader
                         lblEtatLogs.ForeColor = Color.Red;
                         break;
                 }
-
-                srClient.Close();
             }
             ldSc.Close();
             this.PopulateGrid();
@@ -163,8 +159,8 @@ namespace LogReader
                         log.LibVersion,
                         log.Version,
                         log.NomMachine,
-                        log.NomUtilisateurMeCa,
                         log.NomUtilisateurWindows,
+                        log.NomUtilisateurMeCa,
                         log.ZoneApplication,
                         log.Action,
                         log.DetailsAction);
@@ -192,12 +188,17 @@ namespace LogReader
         }
 
         /// <summary>
-        /// The two texts are equal when their MD5 hashes match.
+        /// The client log and the decrypted technician's copy in the folder are equal when their MD5
+        /// hashes match. Both are read here, so a missing file ends in the FileNotFoundException branch.
         /// </summary>
-        private int CheckLogs(string logClient, string logTech)
+        private int CheckLogs(string path)
         {
             try
             {
+                string logTech = CryptoClass.DecryptLog(CryptoClass.keyLogTech, CryptoClass.ivLogTech, path + "\\" + CryptoClass.pathLogTech);
+                StreamReader srClient = new StreamReader(path + "\\" + Program.logClientPath, System.Text.Encoding.UTF8);
+                string logClient = srClient.ReadToEnd();
+                srClient.Close();
                 if (CryptoClass.CalculateMD5Hash(logClient) == CryptoClass.CalculateMD5Hash(logTech))
                 {
                     return 0;
@@ -270,7 +271,7 @@ namespace LogReader
             // rejected.
             if (dtDe.Value < dtAu.Value)
             {
-                (gridLog.DataSource as DataTable).DefaultView.RowFilter = string.Format("[Date] >= '{0}' AND [Date] <= '{1}'", dtDe.Value.ToShortDateString() + "  " + dtDe.Value.ToShortTimeString(), dtAu.Value.ToShortDateString() + "  " + dtAu.Value.ToShortTimeString());
+                (gridLog.DataSource as DataTable).DefaultView.RowFilter = string.Format("CONVERT([Date], 'System.DateTime') >= '{0}' AND CONVERT([Date], 'System.DateTime') <= '{1}'", dtDe.Value.ToShortDateString() + "  " + dtDe.Value.ToShortTimeString(), dtAu.Value.ToShortDateString() + "  " + dtAu.Value.ToShortTimeString());
             }
             else
                 MessageBox.Show("Le tri de date est invalide, la date (De) doit être moins récente que la date (Au)", "Tri de date", MessageBoxButtons.OK, MessageBoxIcon.Warning);

@@ -3,7 +3,6 @@ using System.Text ;
 using System.Windows.Forms ;
 using System.IO ;
 using System.Diagnostics ;
-using LogReader.Database ;
 using System.Security.Cryptography ;
 using Microsoft.Win32 ;
 using LogReader.Util ;
@@ -42,7 +41,7 @@ namespace LogReader
                 str = str.Replace("/endl/", "\n");
 
                 //Encipher parameters
-                byte[] crypt = CryptoClass.EncryptString(str, Encoding.UTF8.GetBytes("PLACEHOLDER_KEY_32_BYTES_LONG_XX"), Encoding.UTF8.GetBytes("PLACEHOLDER_IV16"));
+                byte[] crypt = CryptoClass.EncryptString(str, CryptoClass.keyLogTech, CryptoClass.ivLogTech);
                 string ret = Convert.ToBase64String(crypt);
                 ret += ";";
                 string dicoPath = Microsoft.Win32.Registry.GetValue(registryPath, "DicoPath", "").ToString();

@@ -8,6 +8,10 @@ namespace LogReader
         Nothing,
         Irrelevent,
         Added,
-        Modifie
+        Modifie,
+        Same,
+        Different,
+        New,
+        Deleted
     }
 }

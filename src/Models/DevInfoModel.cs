@@ -1,6 +1,5 @@
 using LogReader.Data;
 using System;
-using static LogReader.Data.CommonData;
 
 namespace LogReader.Models
 {

@@ -8,6 +8,10 @@ namespace LogReader.Models {
 
   internal enum LogRecordType : byte {
     Temp = 0,
+    /// <summary>
+    /// Another name of Temp: the combined CSV columns list the temperature records under it.
+    /// </summary>
+    Full = Temp,
     Lid = 1,
     Battery = 2,
   }

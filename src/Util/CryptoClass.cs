@@ -229,6 +229,8 @@ namespace LogReader.Util
         /// Données
         /// </summary>
         public static String pathLogTech = "IRREFRAGABLE.privivan";
+        public static byte[] keyLogTech = Encoding.UTF8.GetBytes("PLACEHOLDER_KEY_32_BYTES_LONG_XX");
+        public static byte[] ivLogTech = Encoding.UTF8.GetBytes("PLACEHOLDER_IV16");
         public static String pathLogClient = "historiqueLogClient.csv";
         static string[] logTable =
         {

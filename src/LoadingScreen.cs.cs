@@ -19,7 +19,8 @@ namespace LogReader
 
         /// <summary>
         /// With the Marquee style the bar animates continuously, so the step value has no visible
-        /// effect on progress; PerformStep would throw InvalidOperationException on it.
+        /// effect on progress; it is never performed, since PerformStep throws
+        /// InvalidOperationException on a Marquee bar.
         /// </summary>
         private void LoadingScreen_Shown(object sender, EventArgs e)
         {

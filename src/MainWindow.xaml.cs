@@ -33,7 +33,7 @@ namespace LogReader
         private DateTime[] ExportTimes = new DateTime[2];
 
         /// <summary>
-        /// BLEの送受信はUSBと同じ形式（包头EE 5A＋校验和）で封包する
+        /// BLEの送受信もUSBと同じ形式（ヘッダEE 5A＋チェックサム）でパケット化する
         /// </summary>
         private readonly DataPack BLEDataPack = new(new byte[2] { 0xEE, 0x5A }, true);
         private readonly Queue<byte[]> BLERecvData = new();
@@ -138,7 +138,7 @@ namespace LogReader
         }
 
         /// <summary>
-        /// 要求を送信する（USBはTexUSBCDCDeviceが封包する）
+        /// 要求を送信する（USBではTexUSBCDCDeviceがパケット化する）
         /// </summary>
         private bool Send(GeneralProtocolModel _protocol)
         {
@@ -206,7 +206,7 @@ namespace LogReader
         }
 
         /// <summary>
-        /// 応答から指定した編码の子包データを取り出す。ないときはnull
+        /// 応答から指定したコードのサブフレームのデータを取り出す。ないときはnull
         /// </summary>
         private static byte[]? FindData(List<GeneralProtocolModel.SmallUnitFrame>? _answer, GeneralProtocolData.Code _code)
         {
@@ -216,9 +216,9 @@ namespace LogReader
         /// <summary>
         /// 接続後のデバイス情報（バージョン、シリアル番号、デバイス名、記録時間範囲）
         /// </summary>
-        private void ConnectModePage_ConfirmButtonEvent(bool reloadDeviceInfo)
+        private void ConnectModePage_ConfirmButtonEvent(bool _reload)
         {
-            if (!reloadDeviceInfo)
+            if (!_reload)
             {
                 return;
             }

@@ -84,9 +84,11 @@ namespace LogReader.Tests
             Assert.Equal(256u, protocol.ReturnLogDataSizeFDA(new byte[] { 0x00, 0x00, 0x01, 0x00 }));
             Assert.Equal(0u, protocol.ReturnLogDataSizeFDA(new byte[] { 0x01, 0x00 }));
 
-            byte[] records = Enumerable.Range(0, 32).Select(i => (byte)i).ToArray();
-            var log = protocol.ReturnLogDataFDA(new byte[] { 0x00, 0x00, 0x01, 0x00, 0x02, 0x01, 0x02 }.Concat(records).ToArray());
-            Assert.Equal((256u, (byte)2, (byte)1, (byte)2), (log.Index, log.PackNum, log.PackIndex, log.Num));
+            // One sub-frame carries at most 254 bytes: 15 records after Index, PackNum, PackIndex and Num.
+            byte[] records = Enumerable.Range(0, 15 * LogDataModel.DataFormatSize).Select(i => (byte)i).ToArray();
+            Assert.True(protocol.AnalysisData(Answer(SubFrame(GeneralProtocolData.Code.ReturnLogData, new byte[] { 0x00, 0x00, 0x01, 0x00, 0x02, 0x01, 0x0F }.Concat(records).ToArray()))));
+            var log = protocol.ReturnLogDataFDA(Find(protocol, GeneralProtocolData.Code.ReturnLogData));
+            Assert.Equal((256u, (byte)2, (byte)1, (byte)15), (log.Index, log.PackNum, log.PackIndex, log.Num));
             Assert.Equal(records, log.Data);
             Assert.Empty(protocol.ReturnLogDataFDA(new byte[] { 0x00, 0x00, 0x01 }).Data);
         }

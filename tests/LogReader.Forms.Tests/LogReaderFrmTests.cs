@@ -60,6 +60,8 @@ namespace LogReader.Forms.Tests
             forms.ForEach(form => form.Dispose());
             Environment.CurrentDirectory = Path.GetTempPath();
             Directory.Delete(dataDir, true);
+            // No DicoPath left pointing at the deleted folder: the next start asks the host again.
+            Registry.CurrentUser.DeleteSubKeyTree(LogReaderKey, false);
         }
 
         /// <summary>

@@ -141,7 +141,8 @@ namespace LogReader
             string path = Registry.GetValue(Program.registryPath, "DicoPath", "").ToString();
             path = Path.GetDirectoryName(path);
 
-            StreamReader sr = new StreamReader(path + "\\" + Program.logClientPath, System.Text.Encoding.GetEncoding("iso-8859-1"));
+            // A missing client log leaves the grid empty; in technician mode CheckLogs has said so.
+            StreamReader sr = File.Exists(path + "\\" + Program.logClientPath) ? new StreamReader(path + "\\" + Program.logClientPath, System.Text.Encoding.GetEncoding("iso-8859-1")) : new StreamReader(Stream.Null);
             while (!sr.EndOfStream)
             {
                 string line = sr.ReadLine();

@@ -44,7 +44,7 @@ namespace LogReader
                 byte[] crypt = CryptoClass.EncryptString(str, CryptoClass.keyLogTech, CryptoClass.ivLogTech);
                 string ret = Convert.ToBase64String(crypt);
                 ret += ";";
-                string dicoPath = Microsoft.Win32.Registry.GetValue(registryPath, "DicoPath", "").ToString();
+                string dicoPath = Convert.ToString(Microsoft.Win32.Registry.GetValue(registryPath, "DicoPath", ""));
 
                 if (dicoPath != "")
                 {

@@ -103,8 +103,11 @@ namespace LogReader
         {
             string path = Registry.GetValue(Program.registryPath, "DicoPath", "").ToString();
             path = Path.GetDirectoryName(path);
-            List<Log> logsClient = ReadLogs(new StreamReader(path + "\\" + Program.logClientPath, Encoding.GetEncoding("iso-8859-1")));
-            List<Log> logsTech = ReadLogs(new StringReader(CryptoClass.DecryptLog(CryptoClass.keyLogTech, CryptoClass.ivLogTech, path + "\\" + CryptoClass.pathLogTech)));
+            string clientPath = path + "\\" + Program.logClientPath;
+            string techPath = path + "\\" + CryptoClass.pathLogTech;
+            // A missing log, which the viewer has already reported, is compared as empty.
+            List<Log> logsClient = ReadLogs(File.Exists(clientPath) ? new StreamReader(clientPath, Encoding.GetEncoding("iso-8859-1")) : new StreamReader(Stream.Null));
+            List<Log> logsTech = ReadLogs(new StringReader(File.Exists(techPath) ? CryptoClass.DecryptLog(CryptoClass.keyLogTech, CryptoClass.ivLogTech, techPath) : ""));
 
             DataTable dt = new DataTable();
             foreach (string header in new string[] { "Etat", "Date", "Libellé Version du logiciel", "Version du logiciel", "Nom du Poste", "Nom Windows", "Nom MéCa", "Zone d'application de l'évenement", "Action", "Détails de l'Action" })

@@ -210,19 +210,22 @@ namespace LogReader.Util
                 return "";
 
             // Create an RijndaelManaged object with the specified key and IV.
-            RijndaelManaged rijAlg = new RijndaelManaged();
-            rijAlg.Key = key;
-            rijAlg.IV = iv;
-            rijAlg.Mode = CipherMode.CBC;
+            using (RijndaelManaged rijAlg = new RijndaelManaged())
+            {
+                rijAlg.Key = key;
+                rijAlg.IV = iv;
+                rijAlg.Mode = CipherMode.CBC;
 
-            // Create a decrytor from the key and vector.
-            ICryptoTransform decryptor = rijAlg.CreateDecryptor(key, iv);
-
-            // Use memory to hold and decrypt data.
-            MemoryStream msDecrypt = new MemoryStream(cipherData);
-            CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read);
-
-            return new StreamReader(csDecrypt).ReadToEnd();
+                // Create a decrytor from the key and vector.
+                using (ICryptoTransform decryptor = rijAlg.CreateDecryptor(key, iv))
+                // Use memory to hold and decrypt data.
+                using (MemoryStream msDecrypt = new MemoryStream(cipherData))
+                using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
+                using (StreamReader srDecrypt = new StreamReader(csDecrypt))
+                {
+                    return srDecrypt.ReadToEnd();
+                }
+            }
         }
 
         /// <summary>

@@ -101,6 +101,17 @@ namespace LogReader.Forms.Tests
             return grid.Rows.Cast<DataGridViewRow>().Select(row => row.Cells[header].Value.ToString()).ToArray();
         }
 
+        /// <summary>
+        /// Closes the "Fichier log" message that a missing file brings up, as its user would.
+        /// </summary>
+        private static System.Windows.Forms.Timer CloseFileMessages()
+        {
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (sender, e) => Application.OpenForms.Cast<Form>().Where(form => form.Text == "Fichier log").ToList().ForEach(form => form.Close());
+            timer.Start();
+            return timer;
+        }
+
         [Fact]
         public void LoggedEntries_MakeTheTechnicianViewSayEqual()
         {
@@ -123,6 +134,27 @@ namespace LogReader.Forms.Tests
             WriteClientLog(Lines);
 
             Assert.Equal("Etat des logs : ils sont pas égaux!", Find<Label>(Open(true), "lblEtatLogs").Text);
+        }
+
+        [Fact]
+        public void TechnicianView_SaysALogIsMissing_AndTheMenuComparesWithNothing()
+        {
+            using (CloseFileMessages())
+            {
+                WriteClientLog(Lines);
+                LogReaderFrm frm = Open(true);
+                Assert.Equal("Etat des logs : problème pour trouver un log.", Find<Label>(frm, "lblEtatLogs").Text);
+                Find<Button>(frm, "btnTech").PerformClick();
+                TechniqueFrm tech = Application.OpenForms.OfType<TechniqueFrm>().Single();
+                forms.Add(tech);
+                Assert.Equal(Enumerable.Repeat("Seulement dans le log client", 3), Column(Find<DataGridView>(tech, "gridCompare"), "Etat"));
+
+                LogEntry(Lines[0]);
+                File.Delete(Path.Combine(dataDir, "Log", "historiqueLogClient.csv"));
+                frm = Open(true);
+                Assert.Equal("Etat des logs : problème pour trouver un log.", Find<Label>(frm, "lblEtatLogs").Text);
+                Assert.Equal(0, Find<DataGridView>(frm, "gridLog").Rows.Count);
+            }
         }
 
         [Fact]

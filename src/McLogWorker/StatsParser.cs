@@ -55,8 +55,8 @@ namespace McLogWorker
 
             string msg = m.Groups["msg"].Value.Trim();
 
-            // Start - Check contains (robust)
-            if (!_inBlock && msg.Contains("Statistiken von", StringComparison.OrdinalIgnoreCase))
+            // Start - Check contains (robust). A header inside an unfinished block starts a new one.
+            if (msg.Contains("Statistiken von", StringComparison.OrdinalIgnoreCase))
             {
                 var h = HeaderRx.Match(msg);
                 if (!h.Success)
@@ -64,6 +64,7 @@ namespace McLogWorker
                     // A header that fails the regex leaves _inBlock false, so every stat line up
                     // to the next header is ignored.
                     Console.WriteLine($"[WARN] Header gesehen, aber Regex matcht nicht: '{msg}'");
+                    ResetBlock();
                     return null;
                 }
 

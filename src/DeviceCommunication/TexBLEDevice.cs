@@ -236,8 +236,10 @@ namespace LogReader.DeviceCommunication
             if(_name == null || _addr == 0)
                 return result;
 
-            // The previous Device is dropped without disposal or unsubscribing, so call Disconnect
-            // first when reconnecting.
+            // What a failed or partial attempt left is released here; a live connection is not, so
+            // call Disconnect first when reconnecting.
+            if (!IsConnected)
+                Disconnect();
             TexBluetoothLEDevice.Device = null;
             IsConnected = false;
 
@@ -302,14 +304,13 @@ namespace LogReader.DeviceCommunication
         {
             if (TexBluetoothLEDevice.Device != null)
             {
-                // If service discovery never stored a result, this returns before disposing Device
-                // and before raising DisconnectedEvent.
-                if (TexBluetoothLEDevice.GATTServices == null)
-                    return;
-
-                foreach (GattDeviceService service in TexBluetoothLEDevice.GATTServices.Services)
+                // If service discovery never stored a result, there are no services to dispose.
+                if (TexBluetoothLEDevice.GATTServices != null)
                 {
-                    service?.Dispose();
+                    foreach (GattDeviceService service in TexBluetoothLEDevice.GATTServices.Services)
+                    {
+                        service?.Dispose();
+                    }
                 }
                 TexBluetoothLEDevice.GATTServices = null;
                 TexBluetoothLEDevice.GATTCharacteristics.Clear();
@@ -475,10 +476,9 @@ namespace LogReader.DeviceCommunication
                 {
                     case BluetoothConnectionStatus.Disconnected:
                     {
-                        // TimeSpan.Seconds is the seconds component (0..59), not the total elapsed
-                        // seconds, so 80 seconds after connecting it yields 20 and the test is
-                        // false. In practice the IsConnected test decides this branch.
-                        if (IsConnected || (DateTime.Now.Subtract(ConnectedTime).Seconds > 20))
+                        // Past 20 seconds since connecting, a drop is cleaned up even when
+                        // IsConnected is already false.
+                        if (IsConnected || (DateTime.Now.Subtract(ConnectedTime).TotalSeconds > 20))
                         {
                             // Disconnect raises DisconnectedEvent and restarts the watcher while
                             // ConnectionMutex is held, so handlers of that event run inside the

@@ -287,7 +287,8 @@ namespace LogReader.Models
                         break;
                     }
                     //判断第二个位置是否能找到包头标记
-                    if (count + 1 >= CachePos || RecvCache[count + 1] != HeadFlag[1])
+                    // A first head byte at the end of the data is kept below until more arrives.
+                    if (count + 1 < CachePos && RecvCache[count + 1] != HeadFlag[1])
                     {
                         // Not a real head. Resync starting one byte later.
                         Offset = count + 1;

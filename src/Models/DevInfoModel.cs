@@ -81,7 +81,7 @@ namespace LogReader.Models
             set
             {
                 FlagInside = value;
-                OnPropertyChanged("ID");
+                OnPropertyChanged("Flag");
             }
         }
 

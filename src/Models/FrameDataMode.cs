@@ -113,6 +113,11 @@ namespace LogReader.Models
         /// completed by later calls.
         /// </summary>
         private int InPos;
+        /// <summary>
+        /// Bytes at the end of a chunk that cannot be read yet (a head without its length byte, or
+        /// part of the CRC and tail); the next call reads them before its own chunk.
+        /// </summary>
+        private byte[]? InRest;
         public List<byte[]> checkFormat(byte[] _srcdata)
         {
             List<byte[]> ret = new List<byte[]>();
@@ -121,10 +126,15 @@ namespace LogReader.Models
             int len = 0;
             ushort crc = 0;
 
+            if (InRest != null && _srcdata != null)
+            {
+                _srcdata = InRest.Concat(_srcdata).ToArray();
+                InRest = null;
+            }
             if (_srcdata != null && _srcdata.Length > 0)
             {
                 //按数据包解，存在多个数据包
-                while(pos1 < _srcdata.Length - 1)
+                while(pos1 < _srcdata.Length)
                 {
                     pos2 = 0;
                     len = 0;
@@ -139,10 +149,11 @@ namespace LogReader.Models
                             }
                             pos1++;
                         }
-                        // No head was found, or the length byte has not arrived yet: the remaining
-                        // bytes of this chunk are dropped, not kept.
+                        // No head was found, or the length byte has not arrived yet: the last one or
+                        // two bytes, which may begin a head, are kept for the next call.
                         if (pos1 + 2 >= _srcdata.Length)
                         {
+                            InRest = _srcdata.Skip(pos1).ToArray();
                             break;
                         }
                         //偏移包头，和长度信息
@@ -171,10 +182,12 @@ namespace LogReader.Models
                     else                                    //数据包不存在符合协议的结尾（数据+CRC+包尾）
                     {
                         // Only part of the packet is here: copy what has arrived and keep it in
-                        // InData for the next call.
+                        // InData for the next call. Once the payload is whole, the part of the CRC
+                        // and tail that has arrived is kept in InRest.
                         len = Math.Min(_srcdata.Length - pos1, InData.Length - InPos);
                         if (len <= 0)
                         {
+                            InRest = _srcdata.Skip(pos1).ToArray();
                             break;
                         }
                     }

@@ -69,8 +69,10 @@ namespace LogReader.Models {
         names[i] = "TEXY-ONE";
       }
 
-      DevPorts.Clear();
-      DevPorts.AddRange(addrs);
+      lock (DevPorts) {
+        DevPorts.Clear();
+        DevPorts.AddRange(addrs);
+      }
 
       NewDeviceEvent?.Invoke(names, [.. addrs]);
 
@@ -303,18 +305,20 @@ namespace LogReader.Models {
         switch (eventType) {
           case 0x8000:       // DBT_DEVICEARRIVAL 0x8000　新しいデバイスが追加接続
             // The WMI query runs off the message thread. Ports already in DevPorts are removed, so
-            // only new ones are reported.
+            // only new ones are reported. DevPorts is locked, as arrivals and removals overlap.
             Task.Run(() => {
               try {
 
                 addrs = FindUSBDevice().Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                for (int i = 0; i < addrs.Count; i++) {
-                  if (DevPorts.Contains(addrs[i])) {
-                    addrs.RemoveAt(i);
-                    i--;
-                  }
-                  else {
-                    DevPorts.Add(addrs[i]);
+                lock (DevPorts) {
+                  for (int i = 0; i < addrs.Count; i++) {
+                    if (DevPorts.Contains(addrs[i])) {
+                      addrs.RemoveAt(i);
+                      i--;
+                    }
+                    else {
+                      DevPorts.Add(addrs[i]);
+                    }
                   }
                 }
 
@@ -335,41 +339,45 @@ namespace LogReader.Models {
           case 0x8004:       // DBT_DEVICEREMOVECOMPLETE  0x8004 デバイスが切断された
             StringType[] _addr = SerialPort.GetPortNames();
             // This path runs only when a port object exists but is closed. It then drops all known
-            // ports, reports a disconnect with flag 1 and reports every port found as new.
-            if (USBSerialPort != null && !USBSerialPort.IsOpen) {
-              DevPorts.Clear();
-              USBSerialPort.Close();
-              USBSerialPort.PortName = " ";
-              USBSerialPort.Dispose();
-              USBSerialPort = null;
+            // ports, reports a disconnect with flag 1 and reports every port found as new, which
+            // become the known ports.
+            lock (DevPorts) {
+              if (USBSerialPort != null && !USBSerialPort.IsOpen) {
+                DevPorts.Clear();
+                USBSerialPort.Close();
+                USBSerialPort.PortName = " ";
+                USBSerialPort.Dispose();
+                USBSerialPort = null;
 
-              DisconnectedEvent?.Invoke(1);
-              addrs = FindUSBDevice();
-              names = new StringType[addrs.Count];
-              for (int i = 0; i < names.Length; i++) {
-                names[i] = "TEXY-ONE";
-              }
-              NewDeviceEvent?.Invoke(names, addrs.ToArray());
-
-            }
-            else {
-              // Otherwise, ports in DevPorts that Windows no longer lists are removed and reported
-              // through RemoveDeviceEvent.
-              for (int i = 0; i < DevPorts.Count(); i++) {
-                if (_addr.Contains(DevPorts[i]) == false) {
-                  addrs.Add(DevPorts[i]);
-                  DevPorts.RemoveAt(i);
-                  i--;
-                }
-              };
-
-              if (addrs.Count != 0) {
+                DisconnectedEvent?.Invoke(1);
+                addrs = FindUSBDevice();
+                DevPorts.AddRange(addrs);
                 names = new StringType[addrs.Count];
                 for (int i = 0; i < names.Length; i++) {
                   names[i] = "TEXY-ONE";
                 }
-                RemoveDeviceEvent?.Invoke(names, addrs.ToArray());
+                NewDeviceEvent?.Invoke(names, addrs.ToArray());
 
+              }
+              else {
+                // Otherwise, ports in DevPorts that Windows no longer lists are removed and reported
+                // through RemoveDeviceEvent.
+                for (int i = 0; i < DevPorts.Count(); i++) {
+                  if (_addr.Contains(DevPorts[i]) == false) {
+                    addrs.Add(DevPorts[i]);
+                    DevPorts.RemoveAt(i);
+                    i--;
+                  }
+                };
+
+                if (addrs.Count != 0) {
+                  names = new StringType[addrs.Count];
+                  for (int i = 0; i < names.Length; i++) {
+                    names[i] = "TEXY-ONE";
+                  }
+                  RemoveDeviceEvent?.Invoke(names, addrs.ToArray());
+
+                }
               }
             }
             break;

@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
@@ -69,9 +70,6 @@ namespace LogReader.Models {
                 }
                 ret = true;
               }
-              // The scan ends at the first drive that has the file, whether it parsed or not, so
-              // later drives are never read.
-              break;
 
             }
             catch (Exception) {
@@ -129,31 +127,33 @@ namespace LogReader.Models {
 
         // Rescans on any device change. If the connected device's name and address are gone it
         // clears the connection, shows the message and raises DisconnectedEvent from a worker
-        // thread.
+        // thread. The list is locked, so rescans and Connect take turns.
         Task.Run(() => {
           try {
-            FindUSBDevice();
-            if (CurrenceUSBDevice != null) {
-              bool f = false;
-              foreach (var inst in TexUSBDeviceDataList) {
-                if (inst.Name == CurrenceUSBDevice.Name &&
-                    inst.Address == CurrenceUSBDevice.Address) {
-                  f = true;
-                  break;
+            lock (TexUSBDeviceDataList) {
+              FindUSBDevice();
+              if (CurrenceUSBDevice != null) {
+                bool f = false;
+                foreach (var inst in TexUSBDeviceDataList) {
+                  if (inst.Name == CurrenceUSBDevice.Name &&
+                      inst.Address == CurrenceUSBDevice.Address) {
+                    f = true;
+                    break;
+                  }
                 }
-              }
-              if (f == false) {
-                CurrenceUSBDevice = null;
-                if (GlobalSettingDataModel.DeviceInfo != null) {
-                  GlobalSettingDataModel.DeviceInfo.Name = "-";
+                if (f == false) {
+                  CurrenceUSBDevice = null;
+                  if (GlobalSettingDataModel.DeviceInfo != null) {
+                    GlobalSettingDataModel.DeviceInfo.Name = "-";
+                  }
+                  MessageBox.Show("TEXY-ONEとの通信が切断されました。", "TEXY-ONE LogReader");
+                  DisconnectedEvent?.Invoke();
                 }
-                MessageBox.Show("TEXY-ONEとの通信が切断されました。", "TEXY-ONE LogReader");
-                DisconnectedEvent?.Invoke();
               }
             }
           }
-          catch (Exception) {
-
+          catch (Exception ex) {
+            Debug.WriteLine($"{nameof(WndProc)}: {ex}");
           }
         });
       }
@@ -192,14 +192,16 @@ namespace LogReader.Models {
     public bool Connect(string _devname, ulong _addr) {
       bool ret = false;
       CurrenceUSBDevice = null;
-      foreach (var data in TexUSBDeviceDataList) {
-        if (data.Name == _devname && data.Address == _addr) {
-          CurrenceUSBDevice = data;
-          GlobalSettingDataModel.DevName = data.Name;
-          GlobalSettingDataModel.DeviceInfo = data.DevInfo;
+      lock (TexUSBDeviceDataList) {
+        foreach (var data in TexUSBDeviceDataList) {
+          if (data.Name == _devname && data.Address == _addr) {
+            CurrenceUSBDevice = data;
+            GlobalSettingDataModel.DevName = data.Name;
+            GlobalSettingDataModel.DeviceInfo = data.DevInfo;
 
-          ret = true;
-          break;
+            ret = true;
+            break;
+          }
         }
       }
       return ret;
@@ -210,7 +212,9 @@ namespace LogReader.Models {
     }
 
     public bool Open() {
-      return FindUSBDevice();
+      lock (TexUSBDeviceDataList) {
+        return FindUSBDevice();
+      }
     }
 
     public string GetDevPath() {

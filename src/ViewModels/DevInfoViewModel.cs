@@ -43,6 +43,7 @@ namespace LogReader.ViewModels
             set { GlobalSettingDataModel.DeviceInfo = value; }
         }
         private bool IsFindDevice;
+        private readonly object ScanLock = new object();
         /// <summary>
         /// Window message hook. It reacts only in USB connection mode, never marks the message
         /// handled and always returns 0.
@@ -58,28 +59,32 @@ namespace LogReader.ViewModels
                     // The drive scan runs off the UI thread on every device change, so UpdateEvent
                     // is raised on a pool thread. IsFindDevice remembers the last result, so the
                     // disconnect message appears once per loss rather than on every unrelated
-                    // device change.
+                    // device change. Scans run one at a time, so the several messages of one
+                    // unplug show it once too.
                     Task.Run(() => {
-                        try
+                        lock (ScanLock)
                         {
-                            if (FindUSBDevice())
+                            try
                             {
-                                IsFindDevice = true;
-                            }
-                            else
-                            {
-                                if (IsFindDevice)
+                                if (FindUSBDevice())
                                 {
-                                    IsFindDevice = false;
-                                    if(GlobalSettingDataModel.DeviceInfo != null)GlobalSettingDataModel.DeviceInfo.Name = "-";
-                                    MessageBox.Show("EVRAVAN-ONEとの通信が切断されました。", "EVRAVAN-ONE LogReader");
+                                    IsFindDevice = true;
                                 }
+                                else
+                                {
+                                    if (IsFindDevice)
+                                    {
+                                        IsFindDevice = false;
+                                        if(GlobalSettingDataModel.DeviceInfo != null)GlobalSettingDataModel.DeviceInfo.Name = "-";
+                                        MessageBox.Show("EVRAVAN-ONEとの通信が切断されました。", "EVRAVAN-ONE LogReader");
+                                    }
+                                }
+                                // Subscribers always get a non-null model. A new "-" model is passed
+                                // when nothing has been read.
+                                UpdateEvent?.Invoke(GlobalSettingDataModel.DeviceInfo ?? new DevInfoModel("-"));
                             }
-                            // Subscribers always get a non-null model. A new "-" model is passed
-                            // when nothing has been read.
-                            UpdateEvent?.Invoke(GlobalSettingDataModel.DeviceInfo ?? new DevInfoModel("-"));
+                            catch (Exception e) { }
                         }
-                        catch (Exception e) { }
                     });
                     break;
             }
@@ -94,22 +99,24 @@ namespace LogReader.ViewModels
         public bool FindUSBDevice()
         {
             bool _res = false;
+            // Only a drive that holds the file is kept, so UpdateDeviceInfo writes nowhere else.
+            DevicePathInside = string.Empty;
 
             foreach (DriveInfo driveInfo in DriveInfo.GetDrives())
             {
                 if (driveInfo.DriveType == DriveType.Removable)
                 {
                     //リムーバブル記憶装置検出時
-                    DevicePathInside = driveInfo.Name;
 
                     //ファイル存在判定
-                    string _path = DevicePathInside + DeviceFileName;
+                    string _path = driveInfo.Name + DeviceFileName;
                     // Drive names end in a backslash, e.g. "E:\" + "texconfig.json" gives
                     // "E:\texconfig.json".
                     FileInfo _fileinfo = new FileInfo(_path);
 
                     if (_fileinfo.Exists)
                     {
+                        DevicePathInside = driveInfo.Name;
                         StreamReader _reader = null;
                         try
                         {

@@ -1100,7 +1100,8 @@ namespace LogReader.ViewModels
             }
             catch (Exception)
             {
-
+                // A half-written attempt file is not left to be compared and saved.
+                DeleteFileIfExists(currentSrcPath);
             }
             finally
             {

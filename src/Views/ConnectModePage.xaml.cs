@@ -332,7 +332,11 @@ namespace LogReader.Views
         }
         private void BLEConnection(DevInfo devInfo)
         {
-            StateLabel.Content = "Connectting BLE Device.(Estimated remaining 10 seconds.)";
+            // A reconnect starts on the BLE event's thread, so the label is set on the dispatcher.
+            SafeDispatch($"{nameof(ConnectModePage)}.{nameof(BLEConnection)}.Start", () =>
+            {
+                StateLabel.Content = "Connectting BLE Device.(Estimated remaining 10 seconds.)";
+            });
             RunGuardedAsync($"{nameof(ConnectModePage)}.{nameof(BLEConnection)}", () =>
             {
                 var connectcount = 0;
@@ -355,11 +359,9 @@ namespace LogReader.Views
                     {
                         if (GlobalSettingDataModel.BaseBLEDevice.IsConnected)
                         {
+                            // A failed attempt that leaves the link connected is disconnected
+                            // before the next one, and counts like any other.
                             GlobalSettingDataModel.BaseBLEDevice.Disconnect();
-                            // A failed attempt while the link still reports connected resets the
-                            // counter to zero after disconnecting, so this path can repeat without
-                            // limit as long as each failure leaves a live connection.
-                            connectcount = 0;
                             Thread.Sleep(1000);
                         }
                     }
@@ -378,6 +380,8 @@ namespace LogReader.Views
                     catch (Exception ex)
                     {
                         Debug.WriteLine($"{nameof(BLEConnection)}: {ex}");
+                        // The link is not kept open behind a failed connection.
+                        GlobalSettingDataModel.BaseBLEDevice.Disconnect();
                     }
                 }
                 // All UI and global state updates after a connect attempt run back on the
@@ -428,15 +432,14 @@ namespace LogReader.Views
             GlobalSettingDataModel.IsDeviceOn = false;
             // During a connect attempt or a reconnect the controls stay frozen and the remembered
             // device is kept; BLEConnection restores them when it finishes.
+            // Reconnection stays set until the reconnect starts (BaseBLEDevice_NewDeviceEvent) or
+            // a connect is started by hand.
             if (ExecuteConnection == false && Reconnection == false)
             {
                 AllCotrollerRestore();
                 StateLabel.Content = "Disconnect Device";
                 ReconnDevInfo = null;
             }
-            // Reconnection is a one-shot flag: it suppresses handling for exactly one disconnect
-            // and is then cleared.
-            Reconnection = false;
         }
         private void DisconnectButton_Click(object sender, RoutedEventArgs e)
         {

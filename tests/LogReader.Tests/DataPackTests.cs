@@ -23,6 +23,10 @@ namespace LogReader.Tests
             Assert.Null(receiver.Unpack(new byte[] { 0x00, 0xEE, 0x11 }.Concat(packet.Take(6)).ToArray()));
             Assert.Equal(Payload, receiver.Unpack(packet.Skip(6).ToArray()));
 
+            // A chunk that ends between the two head bytes.
+            Assert.Null(receiver.Unpack(packet.Take(1).ToArray()));
+            Assert.Equal(Payload, receiver.Unpack(packet.Skip(1).ToArray()));
+
             // Two frames in one chunk come out one call at a time.
             Assert.Equal(Payload, receiver.Unpack(packet.Concat(packet).ToArray()));
             Assert.Equal(Payload, receiver.Unpack(null));

@@ -6,7 +6,6 @@ using System.Management;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using StringType = System.String;
 
 namespace LogReader.Models {
   /// <summary>
@@ -14,7 +13,7 @@ namespace LogReader.Models {
   /// queued for ReadData, and arrival and removal events keep DevPorts up to date.
   /// </summary>
   internal class TexUSBCDCDevice {
-    public delegate void DeviceChange(StringType[] _names, StringType[] _addr);
+    public delegate void DeviceChange(string[] _names, string[] _addr);
 
     public event DeviceChange NewDeviceEvent;
 
@@ -39,10 +38,10 @@ namespace LogReader.Models {
     private Mutex RecvMutex = new Mutex();
 
     private Queue<byte[]> RecvDataList = new Queue<byte[]>();
-    private List<StringType> DevPorts;
+    private List<string> DevPorts;
 
-    private readonly StringType VIDNumber = "0483";
-    private readonly StringType PIDNUmber = "55AA";
+    private readonly string VIDNumber = "0483";
+    private readonly string PIDNumber = "55AA";
 
     System.Windows.Threading.DispatcherTimer ScanDevTimer;
 
@@ -55,16 +54,16 @@ namespace LogReader.Models {
 
     public TexUSBCDCDevice() {
       FrameData = new FrameDataMode();
-      DevPorts = new List<StringType>();
+      DevPorts = new List<string>();
     }
 
     public bool Open() {
       IsRun = true;
 
       // Reports every matching port, as new, to NewDeviceEvent and makes DevPorts that same set.
-      List<StringType> addrs = FindUSBDevice().Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+      List<string> addrs = FindUSBDevice().Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
-      StringType[] names = new StringType[addrs.Count];
+      string[] names = new string[addrs.Count];
       for (int i = 0; i < names.Length; i++) {
         names[i] = "TEXY-ONE";
       }
@@ -91,7 +90,7 @@ namespace LogReader.Models {
     /// Returns false, without raising the error, when the port cannot be opened. The handler is
     /// removed before it is added so that reconnecting keeps one subscription.
     /// </summary>
-    public bool Connect(StringType _name) {
+    public bool Connect(string _name) {
       bool ret = false;
       try {
 
@@ -256,18 +255,18 @@ namespace LogReader.Models {
     /// Returns sorted COM names whose PnP ID holds the VID/PID pair; a failed WMI query gives an
     /// empty list.
     /// </summary>
-    private List<StringType> FindUSBDevice() {
-      var ret = new List<StringType>();
+    private List<string> FindUSBDevice() {
+      var ret = new List<string>();
 
       try {
         using (ManagementObjectCollection moc = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity").Get()) {
           if (moc != null) {
             foreach (ManagementObject Mo in moc) {
-              StringType PnpDevID = Mo.ToString();
-              StringType comId = "VID_" + VIDNumber + "&PID_" + PIDNUmber;
+              string PnpDevID = Mo.ToString();
+              string comId = "VID_" + VIDNumber + "&PID_" + PIDNumber;
               Match m = Regex.Match(PnpDevID, comId);
               if (m.Success) {
-                StringType? com = Mo["Name"] as StringType;
+                string? com = Mo["Name"] as string;
                 if (com != null) {
                   m = Regex.Match(com, "COM[0-9]+");
                   if (m.Success) {
@@ -298,8 +297,8 @@ namespace LogReader.Models {
 
       // 0x0219 is WM_DEVICECHANGE.
       if (_msg == 0x0219) {
-        List<StringType> addrs = new List<StringType>();
-        StringType[]? names = null;
+        List<string> addrs = new List<string>();
+        string[]? names = null;
         int eventType = _wparam.ToInt32();
 
         switch (eventType) {
@@ -322,7 +321,7 @@ namespace LogReader.Models {
                   }
                 }
 
-                names = new StringType[addrs.Count];
+                names = new string[addrs.Count];
                 for (int i = 0; i < names.Length; i++) {
                   names[i] = "TEXY-ONE";
                 }
@@ -337,7 +336,7 @@ namespace LogReader.Models {
             break;
 
           case 0x8004:       // DBT_DEVICEREMOVECOMPLETE  0x8004 デバイスが切断された
-            StringType[] _addr = SerialPort.GetPortNames();
+            string[] _addr = SerialPort.GetPortNames();
             // This path runs only when a port object exists but is closed. It then drops all known
             // ports, reports a disconnect with flag 1 and reports every port found as new, which
             // become the known ports.
@@ -352,7 +351,7 @@ namespace LogReader.Models {
                 DisconnectedEvent?.Invoke(1);
                 addrs = FindUSBDevice();
                 DevPorts.AddRange(addrs);
-                names = new StringType[addrs.Count];
+                names = new string[addrs.Count];
                 for (int i = 0; i < names.Length; i++) {
                   names[i] = "TEXY-ONE";
                 }
@@ -371,7 +370,7 @@ namespace LogReader.Models {
                 };
 
                 if (addrs.Count != 0) {
-                  names = new StringType[addrs.Count];
+                  names = new string[addrs.Count];
                   for (int i = 0; i < names.Length; i++) {
                     names[i] = "TEXY-ONE";
                   }

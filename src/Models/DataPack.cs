@@ -137,7 +137,6 @@ namespace LogReader.Models
             byte[]? ret = null;
             int count = 0;
 
-            ret = null;
             if (PackModel != Model.None)
             {
                 // A null or empty payload yields null, so a packet always carries at least one
@@ -162,7 +161,7 @@ namespace LogReader.Models
                     // The header check byte is the two length bytes added mod 256. For example,
                     // length 300 is 0x01 0x2C, giving 0x2D.
                     ret[4] = (byte)(ret[2] + ret[3]);                   //校验和
-                    Buffer.BlockCopy(_srcdata, 0, ret, 5, _srcdata.Length);//数据内容
+                    Buffer.BlockCopy(_srcdata, 0, ret, HeadInfoLen, _srcdata.Length);//数据内容
 
                     switch(PackModel)
                     {
@@ -360,8 +359,7 @@ namespace LogReader.Models
                             byte Sum = 0;
                             for(int tempi=0;tempi< datalen;tempi++)
                             {
-                                // Offset 5 is the header length (HeadInfoLen).
-                                Sum += RecvCache[count + 5 + tempi];
+                                Sum += RecvCache[count + HeadInfoLen + tempi];
                             }
                             if(Sum != RecvCache[count + datalen + HeadInfoLen])
                             {

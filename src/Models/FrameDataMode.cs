@@ -31,7 +31,7 @@ namespace LogReader.Models
         /// <summary>
         /// FrameHead特征字符的16位形式
         /// </summary>
-        private readonly ushort HeadFlaag = 0xeE5A;
+        private readonly ushort HeadFlag = 0xEE5A;
         /// <summary>
         /// FrameEnd特征字符的16位形式
         /// </summary>

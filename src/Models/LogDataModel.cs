@@ -226,14 +226,14 @@ namespace LogReader.Models {
         CountTimeInside = (uint)(_srcdata[_offset + 0] | ((_srcdata[_offset + 1] << 8) & 0xFF00) | ((_srcdata[_offset + 2] << 16) & 0xFF0000) | ((_srcdata[_offset + 3] << 24) & 0xFF000000));
         // Seconds past the cutoff give DateTime.MinValue instead of a date beyond 2100.
         if (CountTimeInside <= MAX_VALID_UNIX_SECONDS) {
-          FormatTime = basedate.AddSeconds((double)CountTimeInside);
+          FormatTime = basedate.AddSeconds(CountTimeInside);
         }
         else {
           FormatTime = DateTime.MinValue;
         }
         // The cast to short makes the high byte carry the sign: bytes 0x9C, 0xFF give -100, which
         // is -10.0 degrees.
-        BoxInsideTemperature = (double)((_srcdata[_offset + 4] | (short)(_srcdata[_offset + 5] << 8)) / 10.0);
+        BoxInsideTemperature = (_srcdata[_offset + 4] | (short)(_srcdata[_offset + 5] << 8)) / 10.0;
 
         ErrorCode = "";
         // Bit i of byte 6 becomes "E{i+1} ", so 0x05 gives "E1 E3 " with a trailing space; no set
@@ -272,9 +272,9 @@ namespace LogReader.Models {
       return ret;
     }
 
-    public static bool IsEventLogRecord(ReadOnlySpan<byte> logReacord) {
+    public static bool IsEventLogRecord(ReadOnlySpan<byte> logRecord) {
       // Throws when the span is shorter than the four-byte marker.
-      return logReacord.Slice(0, eventLogEyecatcher.Length).SequenceEqual(eventLogEyecatcher);
+      return logRecord.Slice(0, eventLogEyecatcher.Length).SequenceEqual(eventLogEyecatcher);
     }
 
     public static uint ConvertToUnixTime(ReadOnlySpan<byte> datetimeBytes) {

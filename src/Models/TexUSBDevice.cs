@@ -133,15 +133,15 @@ namespace LogReader.Models {
             lock (TexUSBDeviceDataList) {
               FindUSBDevice();
               if (CurrenceUSBDevice != null) {
-                bool f = false;
+                bool found = false;
                 foreach (var inst in TexUSBDeviceDataList) {
                   if (inst.Name == CurrenceUSBDevice.Name &&
                       inst.Address == CurrenceUSBDevice.Address) {
-                    f = true;
+                    found = true;
                     break;
                   }
                 }
-                if (f == false) {
+                if (found == false) {
                   CurrenceUSBDevice = null;
                   if (GlobalSettingDataModel.DeviceInfo != null) {
                     GlobalSettingDataModel.DeviceInfo.Name = "-";

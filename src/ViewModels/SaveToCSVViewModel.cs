@@ -863,9 +863,8 @@ namespace LogReader.ViewModels
 
                 var originalSnapshots = CaptureAttemptSnapshots();
                 var firstComparison = DecidePreferredSnapshot(originalSnapshots);
-                var comparisonLogPath = string.Empty;
                 // Writes a comparison log even when all files match.
-                comparisonLogPath = WriteComparisonLog(originalSnapshots, firstComparison);
+                var comparisonLogPath = WriteComparisonLog(originalSnapshots, firstComparison);
 
                 if (firstComparison.AllMatched)
                 {

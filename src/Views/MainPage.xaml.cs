@@ -42,12 +42,12 @@ namespace LogReader.Views
             ResettingButton.Click += ResettingButton_Click;
             RecordDeleteButton.Click += RecordDeleteButton_Click;
             PasswordResettingButton.Click += PasswordResettingButton_Click;
-            ConnectModeButton.Click += BleConnectButton_Click;
+            ConnectModeButton.Click += ConnectModeButton_Click;
 
             SetProcessBarVisibility(false);
         }
 
-        private void BleConnectButton_Click(object sender, RoutedEventArgs e)
+        private void ConnectModeButton_Click(object sender, RoutedEventArgs e)
         {
             if (GotoPageEvent != null)
             {
@@ -235,14 +235,13 @@ namespace LogReader.Views
         {
             SafeInvoke("MainPage.SetTimeRange", () =>
             {
-                DateTime _start = _starttime;
-                Times[0] = _start;
+                Times[0] = _starttime;
                 Times[1] = _endtime;
 
                 // Only the hour is shown, with no zero padding; for example 2023-4-5 07:30 to
                 // 2023-4-6 18:00 shows as 2023年4月5日7時 ~ 2023年4月6日18時.
-                TimeTextBlock.Text = _start.Year.ToString() + "年" + _start.Month.ToString() + "月" + _start.Day.ToString() + "日" + _start.Hour.ToString() + "時 ~ "
-                    + _endtime.Year.ToString() + "年" + _endtime.Month.ToString() + "月" + _endtime.Day.ToString() + "日" + _endtime.Hour.ToString() + "時"; ;
+                TimeTextBlock.Text = _starttime.Year.ToString() + "年" + _starttime.Month.ToString() + "月" + _starttime.Day.ToString() + "日" + _starttime.Hour.ToString() + "時 ~ "
+                    + _endtime.Year.ToString() + "年" + _endtime.Month.ToString() + "月" + _endtime.Day.ToString() + "日" + _endtime.Hour.ToString() + "時";
             });
         }
 

@@ -45,38 +45,38 @@ namespace LogReader
 
         private void InitializeComponent()
         {
-            ComponentResourceManager resources = new ComponentResourceManager(typeof(global::LogReader.LoadingScreen));
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(LoadingScreen));
             this.label1 = new Label();
             this.progress = new ProgressBar();
             this.SuspendLayout();
 
             this.label1.AutoSize = true;
             this.label1.Font = new Font("Microsoft Sans Serif", 11.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
-            this.label1.Location = new Point(0x35, 0x24);
+            this.label1.Location = new Point(53, 36);
             this.label1.Name = "label1";
-            this.label1.Size = new Size(0xa3, 0x12);
+            this.label1.Size = new Size(163, 18);
             this.label1.TabIndex = 0;
             this.label1.Text = "Chargement en cours...";
 
             this.progress.ForeColor = SystemColors.HighlightText;
-            this.progress.Location = new Point(12, 0x55);
+            this.progress.Location = new Point(12, 85);
             this.progress.Name = "progress";
-            this.progress.Size = new Size(0xee, 0x17);
+            this.progress.Size = new Size(238, 23);
             this.progress.Style = ProgressBarStyle.Marquee;
             this.progress.TabIndex = 1;
             
             this.AutoScaleDimensions = new SizeF(6f, 13f);
             this.AutoScaleMode = AutoScaleMode.Font;
-            this.ClientSize = new Size(0x106, 0x88);
-            base.Controls.Add(this.progress);
-            base.Controls.Add(this.label1);
+            this.ClientSize = new Size(262, 136);
+            this.Controls.Add(this.progress);
+            this.Controls.Add(this.label1);
             this.FormBorderStyle = FormBorderStyle.None;
-            base.Name = "LoadingScreen";
+            this.Name = "LoadingScreen";
             this.Text = "Chargement en cours";
-            base.Icon = ((Icon)resources.GetObject("garage"));
-            base.Shown += new EventHandler(this.LoadingScreen_Shown);
-            base.ResumeLayout(false);
-            base.PerformLayout();
+            this.Icon = ((Icon)resources.GetObject("garage"));
+            this.Shown += new EventHandler(this.LoadingScreen_Shown);
+            this.ResumeLayout(false);
+            this.PerformLayout();
         }
     }
 }

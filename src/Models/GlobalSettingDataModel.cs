@@ -27,7 +27,7 @@ namespace LogReader.Models
         /// <summary>
         /// 是否启用密码重置功能
         /// </summary>
-        public static bool IsEnablePasswordReseeingFunc = false;
+        public static bool IsEnablePasswordResettingFunc = false;
 
         /// <summary>
         /// 是否启用数据删除功能

@@ -402,7 +402,7 @@ namespace LogReader.Views
                         GlobalSettingDataModel.IsDeviceOn = false;
                         GlobalSettingDataModel.DeviceInfo = new DevInfoModel("-");
                         GlobalSettingDataModel.DevName = " - ";
-                        AllCotrollerRestore();
+                        AllControllerRestore();
                         DevListView.Items.Clear();
                         StateLabel.Content = "Connected BLE Device Failed";
                     }
@@ -436,7 +436,7 @@ namespace LogReader.Views
             // a connect is started by hand.
             if (ExecuteConnection == false && Reconnection == false)
             {
-                AllCotrollerRestore();
+                AllControllerRestore();
                 StateLabel.Content = "Disconnect Device";
                 ReconnDevInfo = null;
             }
@@ -477,7 +477,7 @@ namespace LogReader.Views
         /// <summary>
         /// 接続ページのコントローラの制御をすべてできるようにする
         /// </summary>
-        private void AllCotrollerRestore()
+        private void AllControllerRestore()
         {
             DevListView.IsEnabled = true;
             DisconnectButton.IsEnabled = false;
@@ -489,7 +489,7 @@ namespace LogReader.Views
         /// <summary>
         /// 接続ページのコントローラの制御をすべて無効にする
         /// </summary>
-        private void AllCotrollerFreeze()
+        private void AllControllerFreeze()
         {
             DevListView.IsEnabled = false;
             DisconnectButton.IsEnabled = false;
@@ -500,14 +500,14 @@ namespace LogReader.Views
         }
         private void ConnectButton_Click(object sender, RoutedEventArgs e)
         {
-            AllCotrollerFreeze();
+            AllControllerFreeze();
             // Any connect started from this page counts as a new session, so on confirm the main
             // page is asked to reload the device information.
             HasActiveSessionOnPageEntry = false;
             if (DevListView.SelectedItem == null)
             {
 
-                AllCotrollerRestore();
+                AllControllerRestore();
                 StateLabel.Content = "Not selected Device";
                 return;
             }
@@ -516,7 +516,7 @@ namespace LogReader.Views
             var selectDevInfo = DevListView.SelectedItem as ConnectModePage.DevInfo;
             if (selectDevInfo == null)
             {
-                AllCotrollerRestore();
+                AllControllerRestore();
                 StateLabel.Content = "Not selected Device";
                 return;
             }
@@ -540,7 +540,7 @@ namespace LogReader.Views
                         GlobalSettingDataModel.IsDeviceOn = false;
                         GlobalSettingDataModel.DeviceInfo = new DevInfoModel("-");
                         GlobalSettingDataModel.DevName = " - ";
-                        AllCotrollerRestore();
+                        AllControllerRestore();
                         DevListView.Items.Clear();
                         StateLabel.Content = "Connected USB Device Failed";
                     }
